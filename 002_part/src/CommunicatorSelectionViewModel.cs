@@ -1,0 +1,52 @@
+using SoldeNiaTools.Messaging.Interfaces;
+using SoldeNiaTools.Extras.Messaging.Interfaces;
+using SoldeNiaTools.Settings.Interfaces;
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.CommandWpf;
+using System.Collections.Generic;
+using System;
+using SoldeNiaTools.Settings;
+using SoldeNiaTools.Communicators.Interfaces;
+using SoldeNiaTools.Communicators.DataTypes;
+using SoldeNiaRayfinControl.Models;
+using SoldeNiaTools.Messaging.Models;
+
+public sealed partial class CommunicatorSelectionViewModel : ObservableObject, INotifier
+{
+    private int selectedIndex;
+    private RelayCommand? selectionChangedCmd;
+    private SelectionState state;
+
+    public event EventHandler<NotifyEventArgs>? Notify;
+
+    public SelectableCommunicator Communicator { get; private set; }
+
+    /// <summary>
+    /// The list comes straight from the SelectableCommunicator given to the constructor.
+    /// </summary>
+    public IReadOnlyList<ICommunicator> Communicators => Communicator.Communicators;
+
+    /// <summary>
+    /// The selected link index is marked for saving with the settings, so it can persist between
+    /// sessions.
+    /// </summary>
+    [Savable]
+    public int SelectedIndex
+    {
+        get => selectedIndex;
+        set => Set(nameof(SelectedIndex), ref selectedIndex, value);
+    }
+
+    public RelayCommand SelectionChangedCmd => selectionChangedCmd ??= new RelayCommand(SelectionChanged);
+
+    public CommunicatorSelectionViewModel(SelectableCommunicator communicator, ISettingsService settingsService, IDialogService dialogService, IHelpService helpService)
+    {
+        Communicator = communicator;
+        // Every communicator in the list gets the connection handler, so a change on any link is
+        // seen, not only on the selected one.
+        foreach (var receiver in Communicator.Communicators)
+        {
+            receiver.IsConnectedChanged += DetermineDeviceBeingUsed;
+        }
+    }
+}
