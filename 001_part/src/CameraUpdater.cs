@@ -4,18 +4,17 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Extras = SubCTools.Extras;
-using Networking = SubCTools.Networking;
-using SubCTools.Droid;
-using SubCTools.Models;
+using Extras = SoldeNiaTools.Extras;
+using Networking = SoldeNiaTools.Networking;
+using SoldeNiaTools.Models;
 using System.Threading;
 using System.Threading.Tasks;
-using Zeroconf = SubCTools.Zeroconf;
+using Zeroconf = SoldeNiaTools.Zeroconf;
 using System.Timers;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
-using Communicators = SubCTools.Extras.Communicators;
+using Communicators = SoldeNiaTools.Extras.Communicators;
 
 internal sealed partial class CameraUpdater
 {
@@ -37,6 +36,14 @@ internal sealed partial class CameraUpdater
         return UpdateCallback;
     }
 
+    /// <summary>
+    /// Called by the .ota install once the package is on the camera and the camera was told to apply it.
+    /// </summary>
+    private static void UpdateCallback()
+    {
+        Console.WriteLine($"The update was sent to the Rayfin at IP: {selectedBootTestAddress}. The camera restarts to apply it.");
+    }
+
     internal static void RunUpdater(string[] args)
     {
         Console.WriteLine("Rayfin Updater version " + FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).FileVersion.ToLower());
@@ -45,6 +52,7 @@ internal sealed partial class CameraUpdater
         // ExitProgram ends the process, so the code after each call is never reached.
         if (args.Length < 1)
         {
+            Console.WriteLine(StringResources.GetDefaultString());
             Console.WriteLine("No files/directories sent to the program.");
             ExitProgram();
         }
@@ -306,7 +314,7 @@ internal sealed partial class CameraUpdater
         var zeroConf = new Zeroconf.OnoBrowser();
         foreach (CameraInfo cameraAddress in await Task.Run(() => { return zeroConf.Browse(); }))
         {
-            var tcpAddress = new SubCTools.Communicators.SubCTCPClient();
+            var tcpAddress = new SoldeNiaTools.Communicators.SubCTCPClient();
             // Only hosts that accept a TCP connection on port 8888 are kept; duplicates within one
             // browse are skipped.
             if (!cameraConnections.Contains(cameraAddress) && cameraAddress.TCPAddress != null && await tcpAddress.ConnectAsync(new EthernetAddress(cameraAddress.TCPAddress.Address, 8888, string.Empty)))
@@ -380,7 +388,7 @@ internal sealed partial class CameraUpdater
             // Cameras found only by the scanner have no name from mDNS, so they get a placeholder
             // name and port 8888.
             cinfo.TCPAddress = new EthernetAddress(address, 8888, string.Empty);
-            cinfo.CameraType = SubCTools.Enums.CameraType.Rayfin;
+            cinfo.CameraType = SoldeNiaTools.Enums.CameraType.Rayfin;
             cameraInfos.Add(cinfo);
         }
 

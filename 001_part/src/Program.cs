@@ -1,11 +1,3 @@
-using SubCTools.Communicators;
-using SubCTools.Droid;
-using SubCTools.Extras.Communicators;
-using SubCTools.Logging;
-using SubCTools.Models;
-using SubCTools.Networking;
-using SubCTools.SSH;
-using SubCTools.Zeroconf;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using System.Net.Sockets;
@@ -17,7 +9,7 @@ internal static class Launcher
     /// Entry point; hands every argument to the updater, where IP addresses, folders and package
     /// files can be mixed in any order.
     /// </summary>
-    private static void CLIMain(string[] args)
+    private static void Main(string[] args)
     {
         // The updater never returns normally; it always ends the process through ExitProgram.
         CameraUpdater.RunUpdater(args);
