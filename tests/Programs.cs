@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,19 +14,21 @@ static class Programs
     static readonly string Root = Path.GetFullPath(Path.Combine(Output.FullName, "../../../.."));
 
     public static string Updater => Built("001_part", "RayfinUpdater.exe");
+    public static string Camera => Built("stubs/Camera", "Camera.exe");
 
     static string Built(string project, string file) => Path.Combine(Root, project, "bin", Output.Parent.Name, "net48", file);
 
     public static Process Start(string program, string arguments, string folder = null)
     {
-        var process = Process.Start(new ProcessStartInfo("mono", $"\"{program}\" {arguments}")
+        var start = new ProcessStartInfo("mono", $"\"{program}\" {arguments}")
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             WorkingDirectory = folder ?? Path.GetTempPath(),
-        });
-        return process;
+        };
+        start.EnvironmentVariables["RAYFIN_SCAN_RANGE"] = "127.0.0.1/32";
+        return Process.Start(start);
     }
 
     /// <summary>Runs the program to its end with the given lines as input and returns what it printed.</summary>
@@ -44,5 +48,33 @@ static class Programs
         foreach (var file in files)
             File.WriteAllText(Path.Combine(folder, file), file);
         return folder;
+    }
+}
+
+/// <summary>The camera stand-in, started for one test and stopped with the adb server that knew it.</summary>
+sealed class CameraStandIn : IDisposable
+{
+    readonly Process process;
+    readonly StringBuilder log = new StringBuilder();
+
+    public CameraStandIn(string data = null)
+    {
+        process = Programs.Start(Programs.Camera, data == null ? string.Empty : $"\"{data}\"");
+        process.OutputDataReceived += (sender, e) => { lock (log) log.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        for (var tries = 0; !Log.Contains("listening") && tries < 100; tries++)
+            Thread.Sleep(100);
+    }
+
+    public string Log
+    {
+        get { lock (log) return log.ToString(); }
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.WaitForExit();
+        Process.Start("adb", "kill-server").WaitForExit();
     }
 }

@@ -15,6 +15,7 @@ namespace SoldeNiaTools.Extras.Updaters
         /// <summary>Pushes the package to <see cref="OtaPath"/>, reboots into recovery to apply it, then calls back.</summary>
         public static void UpdateRayfin(IPAddress ip, Action callback, FileInfo ota)
         {
+            Connect(ip);
             ADB.Push(ota, OtaPath, ip);
             ADB.Reboot("recovery", ip);
             callback();
@@ -23,6 +24,7 @@ namespace SoldeNiaTools.Extras.Updaters
         /// <summary>Pushes the firmware into <see cref="FirmwareFolder"/>, where the camera flashes it at the reboot.</summary>
         public static void UpdateRayfinFirmware(IPAddress ip, FileInfo firmware)
         {
+            Connect(ip);
             ADB.Push(firmware, FirmwareFolder + firmware.Name, ip);
             ADB.Reboot(string.Empty, ip);
         }
@@ -30,6 +32,7 @@ namespace SoldeNiaTools.Extras.Updaters
         /// <summary>Pushes the application and installs it with pm (adb install takes only .apk names); reboots when asked.</summary>
         public static void UpdateRayfinApp(IPAddress ip, FileInfo app, bool reboot)
         {
+            Connect(ip);
             ADB.Push(app, AppFolder + app.Name, ip);
             ADB.Shell($"pm install -r {AppFolder}{app.Name}", ip);
             if (reboot)
@@ -39,6 +42,7 @@ namespace SoldeNiaTools.Extras.Updaters
         /// <summary>Installs every .acf and .app package in the folder, then reboots when asked.</summary>
         public static void UpdateRayfinDir(IPAddress ip, DirectoryInfo folder, bool reboot)
         {
+            Connect(ip);
             foreach (var file in folder.GetFiles())
             {
                 if (file.Extension.Equals(".acf", StringComparison.InvariantCultureIgnoreCase))
@@ -48,6 +52,12 @@ namespace SoldeNiaTools.Extras.Updaters
             }
             if (reboot)
                 ADB.Reboot(string.Empty, ip);
+        }
+
+        static void Connect(IPAddress ip)
+        {
+            if (!ADB.EstablishConnection(ip))
+                throw new IOException($"No ADB connection with the camera at {ip}.");
         }
     }
 }
