@@ -1,8 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using SoldeNia.Core.Models;
-using SoldeNia.Standard.Attributes;
-using SoldeNia.Standard.Extensions;
 using SoldeNiaTools;
 using SoldeNiaTools.Attributes;
 using SoldeNiaTools.Communicators.Interfaces;
@@ -18,10 +16,13 @@ using SoldeNiaTools.Models;
 using SoldeNiaTools.Settings;
 using SoldeNiaTools.Settings.Interfaces;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -104,6 +105,7 @@ public sealed partial class CameraController : ObservableObject, INotifier
 	RelayCommand updateIsoCmd;
 	RelayCommand zoomCmd;
 	double zoomLevel = 1d;
+	static readonly int[] shutterDenominators = { 1, 2, 4, 8, 15, 30, 60, 125, 250, 500, 1000, 2000, 4000, 8000, 16000 };
 
 	public CameraController(ICommunicator communicator, ISettingsService settings, string name,
 			IDialogService dialogService, IHelpService helpService, IDispatcher dispatcher, FeatureToggler featureToggler)
@@ -623,5 +625,98 @@ public sealed partial class CameraController : ObservableObject, INotifier
 	async Task SendCommandAsync()
 	{
 		await communicator.SendAsync(StringTable.Lookup(-809710592));
+	}
+
+	/// <summary>
+	/// A camera line "Name value" goes into State, and into the property of that name through the converter
+	/// that its attribute names; the ISO list comes as "ISOValues 100,200,400".
+	/// </summary>
+	void OnDataReceived(object sender, NotifyEventArgs e)
+	{
+		lastResponse = e.Message;
+		var words = e.Message.Split(new[] { ' ' }, 2);
+		if (words.Length < 2)
+			return;
+		dispatcher.Invoke(() =>
+		{
+			State[words[0]] = words[1];
+			if (words[0] == nameof(ISOValues))
+			{
+				isoValues.Clear();
+				foreach (var value in words[1].Split(','))
+					isoValues.Add(int.Parse(value));
+				return;
+			}
+			var property = GetType().GetProperty(words[0]);
+			if (property?.CanWrite != true)
+				return;
+			var converter = property.GetCustomAttribute<ConverterAttribute>();
+			property.SetValue(this, converter != null
+				? ((IConverter)Activator.CreateInstance(converter.Converter)).Convert(words[1])
+				: Convert.ChangeType(words[1], Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, CultureInfo.InvariantCulture));
+		});
+	}
+
+	void ConnectionStatusCallback(object sender, bool isSending) => IsSending = isSending;
+
+	/// <summary>
+	/// The stills that fit in the free disk space: a RAW still takes 2 bytes a pixel, a JPEG 3 bytes a pixel
+	/// scaled by its quality and packed tenfold. Left as it is until the resolution ("4000x3000") is known.
+	/// </summary>
+	void UpdateEstimates()
+	{
+		var size = (JPEGResolution ?? string.Empty).Split('x');
+		if (size.Length != 2 || !int.TryParse(size[0], out var width) || !int.TryParse(size[1], out var height))
+			return;
+		var bytesPerStill = ImageFormat == "RAW" ? width * height * 2d : width * height * 3d * JPEGQuality / 100 / 10;
+		StillsRemaining = ((long)(DiskSpaceRemainingGB * 1e9 / bytesPerStill)).ToString();
+	}
+
+	/// <summary>
+	/// The standard shutter speeds, slowest first, whose exposure in nanoseconds lies between MinShutter and
+	/// MaxShutter.
+	/// </summary>
+	void SetShutter()
+	{
+		shutterSpeeds.Clear();
+		foreach (var shutter in shutterDenominators.Select(denominator => new Fraction(1, denominator)))
+		{
+			var nanoSeconds = FractionToNanoSeconds.ToNanoSeconds(shutter);
+			if (nanoSeconds >= MinShutter && nanoSeconds <= MaxShutter)
+				shutterSpeeds.Add(shutter);
+		}
+	}
+
+	/// <summary>
+	/// The entry next to the one at index, in the direction of step, staying at the list's ends; an entry not
+	/// in the list (index -1) steps to the first.
+	/// </summary>
+	static T Neighbour<T>(IList<T> values, int index, int step) => values[(index + step).Clamp(0, values.Count - 1)];
+
+	// Each command tells the camera; the camera's answer sets the property.
+	void IncreaseIso() => communicator.SendAsync($"{nameof(ISO)} {Neighbour(isoValues, isoValues.IndexOf(ISO), 1)}");
+	void DecreaseIso() => communicator.SendAsync($"{nameof(ISO)} {Neighbour(isoValues, isoValues.IndexOf(ISO), -1)}");
+	void UpdateIso() => communicator.SendAsync($"{nameof(ISO)} {ISO}");
+	void IncreaseShutter() => SendShutter(Neighbour(shutterSpeeds, shutterSpeeds.ToList().FindIndex(s => s.Denominator == ShutterSpeed?.Denominator), 1));
+	void DecreaseShutter() => SendShutter(Neighbour(shutterSpeeds, shutterSpeeds.ToList().FindIndex(s => s.Denominator == ShutterSpeed?.Denominator), -1));
+	void UpdateShutterSpeed() => SendShutter(ShutterSpeed);
+	void SendShutter(Fraction shutter) => communicator.SendAsync($"{nameof(ShutterSpeed)} {FractionToNanoSeconds.ToNanoSeconds(shutter)}");
+	void SetExposure(bool isAuto) => communicator.SendAsync($"{nameof(IsAutoExposure)} {isAuto}");
+	void UpdateExposureValue() => communicator.SendAsync($"{nameof(ExposureValue)} {ExposureValue}");
+	void ToggleRecord(string parameter) => communicator.SendAsync($"{nameof(IsRecording)} {IsRecording != true}");
+	void ToggleBurstStill() => communicator.SendAsync($"{nameof(IsBursting)} {IsBursting != true}");
+	void Zoom() => communicator.SendAsync(FormattableString.Invariant($"{nameof(ZoomLevel)} {ZoomLevel}"));
+	void SendCommand(string command) => communicator.SendAsync(command);
+
+	/// <summary>
+	/// For a build that expects the legacy ROM 1.0.9: a camera whose ROM is older, or unknown, is asked to update
+	/// its ROM first; else a camera whose software is older, or unknown, is asked to update its software.
+	/// </summary>
+	void PromptUpdateLegacyCameraRom(SoldeNiaVersion cameraSoftwareVersion, SoldeNiaVersion cameraRomVersion, SoldeNiaVersion appVersion, SoldeNiaVersion appRomVersion)
+	{
+		if (cameraRomVersion == null || cameraRomVersion < appRomVersion)
+			dialogService.ShowDialog($"The camera's ROM ({RomVersion}) is older than {appRomVersion}. Please update the camera's ROM before its software.", "An update is available", MessageBoxButton.OK);
+		else if (cameraSoftwareVersion == null || cameraSoftwareVersion < appVersion)
+			dialogService.ShowDialog($"The camera's software ({AppVersion}) is older than {appVersion}. Please update the camera.", "An update is available", MessageBoxButton.OK);
 	}
 }

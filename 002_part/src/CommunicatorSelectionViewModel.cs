@@ -4,10 +4,10 @@ using SoldeNiaTools.Settings.Interfaces;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using System.Collections.Generic;
+using System.Linq;
 using System;
 using SoldeNiaTools.Settings;
 using SoldeNiaTools.Communicators.Interfaces;
-using SoldeNiaTools.Communicators.DataTypes;
 using SoldeNiaRayfinControl.Models;
 using SoldeNiaTools.Messaging.Models;
 
@@ -47,6 +47,28 @@ public sealed partial class CommunicatorSelectionViewModel : ObservableObject, I
         foreach (var receiver in Communicator.Communicators)
         {
             receiver.IsConnectedChanged += DetermineDeviceBeingUsed;
+        }
+    }
+
+    /// <summary>
+    /// The link at SelectedIndex becomes the one in use.
+    /// </summary>
+    private void SelectionChanged()
+    {
+        Communicator.Selected = Communicators[SelectedIndex];
+        state = SelectionState.ByUser;
+    }
+
+    /// <summary>
+    /// A link that connects becomes the one in use, and the selection follows it.
+    /// </summary>
+    private void DetermineDeviceBeingUsed(object? sender, bool isConnected)
+    {
+        if (isConnected)
+        {
+            SelectedIndex = Communicators.ToList().IndexOf((ICommunicator)sender);
+            Communicator.Selected = (ICommunicator)sender;
+            state = SelectionState.ByConnection;
         }
     }
 }

@@ -8,7 +8,7 @@ using SoldeNiaTools.SubCUI.Controls;
 public static class ConnectionHelper
 {
     public static event EventHandler? PortOpened;
-    static async void OpenPortTaskAsync(IPAddress ip)
+    public static async void OpenPortTaskAsync(IPAddress ip)
     {
         // The dialog registers its own handler on PortOpened so it can react once the port
         // attempts finish.

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight;
-using SoldeNia.Extensions;
 using SoldeNiaTools.Extras.Communicators;
 using SoldeNiaTools.Models;
 

@@ -79,9 +79,9 @@ public sealed partial class QualityViewModel : ObservableObject
         };
         var json = JsonConvert.SerializeObject(data);
         using var client = new HttpClient();
-        // The device is reached on port 5000 at the address stored under "addr"; a missing entry
+        // The device is reached on port 5000 at the address stored under "Address"; a missing entry
         // throws here, outside the try block.
-        client.BaseAddress = new Uri($"http://{_communicator.Address["addr"]}:5000");
+        client.BaseAddress = new Uri($"http://{_communicator.Address["Address"]}:5000");
         // Network and HTTP failures are swallowed, so the UI gets no sign that the post failed.
         try
         {
@@ -107,7 +107,7 @@ public sealed partial class QualityViewModel : ObservableObject
         {
             var lookup = new QualityLookup();
             using var client = new HttpClient();
-            client.BaseAddress = new Uri($"http://{_communicator.Address["addr"]}:5000");
+            client.BaseAddress = new Uri($"http://{_communicator.Address["Address"]}:5000");
             var settings = await client.GetFromJsonAsync<Dictionary<string, string>>("/settings");
             // A reply with no "resolution" entry is treated as 1920x1080, so the 1080P preset can
             // still be picked.
@@ -139,5 +139,10 @@ public sealed partial class QualityViewModel : ObservableObject
     private sealed partial class QualityLookup
     {
         public string reportedQuality;
+
+        /// <summary>
+        /// A preset key such as "720P" matches a reported resolution of that height, such as "1280x720".
+        /// </summary>
+        public bool Matches(string key) => reportedQuality.EndsWith("x" + key.TrimEnd('P'));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Json;
 using GalaSoft.MvvmLight;
@@ -222,4 +223,41 @@ public sealed partial class StrobeViewModel : ObservableObject
     public RelayCommand UpdateExposureStopsCmd =>
         _updateExposureStopsCmd ??
         (_updateExposureStopsCmd = new RelayCommand(UpdateExposureStops));
+
+    private void SendEnableStrobeCmd() => SendMessage($"{nameof(IsStrobeEnabled)} {IsStrobeEnabled}");
+
+    private void SendEnableTriggerCmd() => SendMessage($"{nameof(IsTriggerEnabled)} {IsTriggerEnabled}");
+
+    /// <summary>
+    /// Turns the strobe on when it is off and off otherwise, and tells the device.
+    /// </summary>
+    private void ToggleStrobe()
+    {
+        StrobeState = StrobeState == StrobeStates.Off ? StrobeStates.On : StrobeStates.Off;
+        SendMessage($"{nameof(StrobeState)} {StrobeState}");
+    }
+
+    private void SetLampBrightness() => SendMessage($"{nameof(LampBrightness)} {LampBrightness}");
+
+    private void SetStrobeBrightness() => SendMessage($"{nameof(StrobeBrightness)} {StrobeBrightness}");
+
+    private void UpdateExposureStops() => SendMessage($"{nameof(ExposureStops)} {ExposureStops}");
+
+    /// <summary>
+    /// Posts "Name value" to the rf device's settings as {"Name": "value"}, on port 5000 at the link's address.
+    /// Failures are swallowed, as for the stream quality.
+    /// </summary>
+    private async void SendMessage(string message)
+    {
+        var words = message.Split(new[] { ' ' }, 2);
+        var json = JsonConvert.SerializeObject(new Dictionary<string, string> { { words[0], words.Length > 1 ? words[1] : string.Empty } });
+        using var client = new HttpClient { BaseAddress = new Uri($"http://{_rfCommunicator.Address["Address"]}:5000") };
+        try
+        {
+            _ = await client.PostAsync("/settings", new StringContent(json)).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+        }
+    }
 }

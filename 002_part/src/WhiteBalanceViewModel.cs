@@ -1,16 +1,14 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using SoldeNiaRayfinControl;
-using SoldeNiaRayfinControl.Communicators;
-using SoldeNiaTools.Communicators.DataTypes;
 using SoldeNiaTools.Communicators.Interfaces;
 using SoldeNiaTools.Extras.Messaging.Interfaces;
 using SoldeNiaTools.Interfaces;
+using SoldeNiaTools.Messaging.Models;
 using SoldeNiaTools.Settings.Interfaces;
-using SoldeNia.Primitives.Extensions;
-using SoldeNia.Extensions;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight;
 using System.Timers;
@@ -240,6 +238,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         // The timer interval is 500 ms.
         time.Interval = TimeSpan.FromSeconds(.5).TotalMilliseconds;
         time.Elapsed += Load;
+        selectionChanged = (sender, e) => HasChanged = false;
         communicator.IsConnectedChanged += Load;
         communicator.DataReceived += Load;
         Load();
@@ -250,6 +249,131 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         if (!e)
         {
             WhiteBalance = null;
+        }
+    }
+
+    /// <summary>
+    /// The presets to choose from: the unknown entry, the camera's own white balances, then the user's presets.
+    /// </summary>
+    private void Load()
+    {
+        WhiteBalances.Clear();
+        WhiteBalances.Add(defaultTuple);
+        foreach (var name in WhiteBalanceRange)
+        {
+            WhiteBalances.Add(new Tuple<string?, bool>(name, true));
+        }
+        foreach (var name in WhiteBalancePresetRange)
+        {
+            WhiteBalances.Add(new Tuple<string?, bool>(name, false));
+        }
+    }
+
+    /// <summary>
+    /// The half-second lock after a gain was sent ends.
+    /// </summary>
+    private void Load(object? sender, ElapsedEventArgs e)
+    {
+        time.Stop();
+        loaded = true;
+    }
+
+    /// <summary>
+    /// The camera's lines "R 1.5", "G 1", "B 1.2", "WhiteBalance 5600K", "WhiteBalanceRange Daylight,Cloudy" and
+    /// "WhiteBalancePresetRange Dive" are shown. The gains are stored without being sent back.
+    /// </summary>
+    private void Load(object? sender, NotifyEventArgs e)
+    {
+        var words = e.Message.Split(new[] { ' ' }, 2);
+        if (words.Length < 2)
+        {
+            return;
+        }
+        dis?.Invoke(() =>
+        {
+            switch (words[0])
+            {
+                case "R":
+                    ShowGain(ref r, ref rPercent, words[1], nameof(Red));
+                    break;
+                case "G":
+                    ShowGain(ref g, ref gPercent, words[1], nameof(Green));
+                    break;
+                case "B":
+                    ShowGain(ref b, ref bPercent, words[1], nameof(Blue));
+                    break;
+                case nameof(WhiteBalance):
+                    WhiteBalance = words[1];
+                    break;
+                case nameof(WhiteBalanceRange):
+                    Fill(WhiteBalanceRange, words[1]);
+                    break;
+                case nameof(WhiteBalancePresetRange):
+                    Fill(WhiteBalancePresetRange, words[1]);
+                    break;
+            }
+        });
+    }
+
+    private void ShowGain(ref double gain, ref int percent, string value, string name)
+    {
+        gain = double.Parse(value, CultureInfo.InvariantCulture);
+        percent = Convert.ToInt32(gain * 33);
+        RaisePropertyChanged(name);
+        RaisePropertyChanged(name[0] + "Percent");
+    }
+
+    private void Fill(ObservableCollection<string?> range, string names)
+    {
+        range.Clear();
+        foreach (var name in names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            range.Add(name);
+        }
+        Load();
+    }
+
+    private void AddNewPreset()
+    {
+        IsAddingPreset = true;
+        WhiteBalancePresetName = string.Empty;
+    }
+
+    private void CancelAddPreset()
+    {
+        IsAddingPreset = false;
+        WhiteBalancePresetName = SelectedWhiteBalanceValue.Item1;
+    }
+
+    private async void ModifyWhiteBalancePreset() => await SelectPresetAsync();
+
+    /// <summary>
+    /// Adds the preset that is being named, else saves the selected one, or deletes it when it has no change.
+    /// </summary>
+    private async void UpdateWhiteBalancePresetName()
+    {
+        if (IsAddingPreset)
+        {
+            await AddPresetAsync();
+        }
+        else
+        {
+            await SavePresetAsync();
+        }
+    }
+
+    private void ChangeAutoWhiteBalance(string? mode) => _ = com.SendAsync($"AutoWhiteBalance {mode}");
+
+    private void RequestWhiteBalance() => _ = com.SendAsync(nameof(WhiteBalance));
+
+    /// <summary>
+    /// Asks the camera for its gains, white balance and preset lists.
+    /// </summary>
+    private async void Update()
+    {
+        foreach (var name in new[] { "R", "G", "B", nameof(WhiteBalance), nameof(WhiteBalanceRange), nameof(WhiteBalancePresetRange) })
+        {
+            await com.SendAsync(name);
         }
     }
 
