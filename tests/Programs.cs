@@ -52,7 +52,7 @@ static class Programs
 }
 
 /// <summary>The camera stand-in, started for one test and stopped with the adb server that knew it.</summary>
-sealed class CameraStandIn : IDisposable
+public sealed class CameraStandIn : IDisposable
 {
     readonly Process process;
     readonly StringBuilder log = new StringBuilder();

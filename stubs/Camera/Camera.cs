@@ -1,4 +1,5 @@
-// Stand-in for the Rayfin camera, a device: it serves ADB on 5555, the control port 8888 and an mDNS responder,
+// Stand-in for the Rayfin camera, a device: it serves ADB on 5555, the control port 8888, the rf device's settings
+// over HTTP on 5000 and an mDNS responder,
 // all acting on state that it keeps in memory, seeded from a data file, and it prints each request it serves.
 // Start: mono Camera.exe [DATA-FILE] [ADDRESS]; the defaults are camera.json beside it and 127.0.0.1.
 using System;
@@ -7,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DNS.Protocol;
@@ -21,6 +23,7 @@ class Camera
     public string Name { get; set; }
     public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
     public Dictionary<string, string> Files { get; set; } = new Dictionary<string, string>();
+    public Dictionary<string, string> Settings { get; set; } = new Dictionary<string, string>();
 
     public static Camera State { get; private set; }
 
@@ -31,6 +34,7 @@ class Camera
         State = JsonConvert.DeserializeObject<Camera>(File.ReadAllText(data));
         Listen(address, 5555, client => new AdbDevice(client.GetStream()).Run());
         Listen(address, 8888, Control);
+        Http(address);
         new Thread(() => Mdns(address)) { IsBackground = true }.Start();
         Log($"{State.Name} listening on {address}");
         Thread.Sleep(Timeout.Infinite);
@@ -73,6 +77,15 @@ class Camera
                 {
                     if (words.Length > 1)
                         State.Properties[words[0]] = words[1];
+                    // Adding or deleting a white balance preset changes the camera's list of them.
+                    if (words[0] == "AddWhiteBalancePreset" || words[0] == "DeleteWhiteBalancePreset")
+                    {
+                        State.Properties.TryGetValue("WhiteBalancePresetRange", out var presets);
+                        var list = (presets ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(name => name != words[1]).ToList();
+                        if (words[0] == "AddWhiteBalancePreset")
+                            list.Add(words[1]);
+                        State.Properties["WhiteBalancePresetRange"] = string.Join(",", list);
+                    }
                     State.Properties.TryGetValue(words[0], out value);
                 }
                 if (value != null)
@@ -81,6 +94,34 @@ class Camera
         }
         catch (IOException)
         {
+        }
+    }
+
+    /// <summary>The rf device's settings, a JSON string map: GET /settings gives it, POST /settings sets its entries.</summary>
+    static async void Http(IPAddress address)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://{address}:5000/");
+        listener.Start();
+        while (true)
+        {
+            var context = await listener.GetContextAsync();
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            Log($"http: {context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {body}");
+            if (context.Request.Url.AbsolutePath != "/settings")
+                context.Response.StatusCode = 404;
+            else
+                lock (Gate)
+                {
+                    if (context.Request.HttpMethod == "POST")
+                        foreach (var setting in JsonConvert.DeserializeObject<Dictionary<string, string>>(body))
+                            State.Settings[setting.Key] = setting.Value;
+                    body = JsonConvert.SerializeObject(State.Settings);
+                }
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
         }
     }
 

@@ -75,11 +75,14 @@ namespace SoldeNiaTools.Communicators
 
         public void Disconnect() => client?.Close();
 
-        public async Task SendAsync(string message)
+        /// <summary>Writes the message as one line; messages sent at once go out one after the other.</summary>
+        public Task SendAsync(string message)
         {
             IsSendingChanged?.Invoke(this, true);
-            await writer.WriteLineAsync(message);
+            lock (writer)
+                writer.WriteLine(message);
             IsSendingChanged?.Invoke(this, false);
+            return Task.CompletedTask;
         }
 
         async Task ReadAsync(StreamReader reader)
