@@ -25,6 +25,7 @@ public class CameraUpdateTests
         Assert.Contains("|         2         |                   |   Manual Entry    |", output);
         Assert.Contains("mdns: _rayfin._tcp.local asked", camera.Log);
         Assert.Contains("stored /data/firmware/firmware.acf", camera.Log);
+        Assert.EndsWith("adb: reboot:\n", camera.Log);
     }
 
     [Theory]

@@ -697,8 +697,9 @@ public sealed partial class CameraController : ObservableObject, INotifier
 	void IncreaseIso() => communicator.SendAsync($"{nameof(ISO)} {Neighbour(isoValues, isoValues.IndexOf(ISO), 1)}");
 	void DecreaseIso() => communicator.SendAsync($"{nameof(ISO)} {Neighbour(isoValues, isoValues.IndexOf(ISO), -1)}");
 	void UpdateIso() => communicator.SendAsync($"{nameof(ISO)} {ISO}");
-	void IncreaseShutter() => SendShutter(Neighbour(shutterSpeeds, shutterSpeeds.ToList().FindIndex(s => s.Denominator == ShutterSpeed?.Denominator), 1));
-	void DecreaseShutter() => SendShutter(Neighbour(shutterSpeeds, shutterSpeeds.ToList().FindIndex(s => s.Denominator == ShutterSpeed?.Denominator), -1));
+	void IncreaseShutter() => SendShutter(Neighbour(shutterSpeeds, ShutterIndex, 1));
+	void DecreaseShutter() => SendShutter(Neighbour(shutterSpeeds, ShutterIndex, -1));
+	int ShutterIndex => shutterSpeeds.ToList().FindIndex(shutter => shutter.Denominator == ShutterSpeed?.Denominator);
 	void UpdateShutterSpeed() => SendShutter(ShutterSpeed);
 	void SendShutter(Fraction shutter) => communicator.SendAsync($"{nameof(ShutterSpeed)} {FractionToNanoSeconds.ToNanoSeconds(shutter)}");
 	void SetExposure(bool isAuto) => communicator.SendAsync($"{nameof(IsAutoExposure)} {isAuto}");
