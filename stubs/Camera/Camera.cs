@@ -1,6 +1,6 @@
 // Stand-in for the Rayfin camera, a device: it serves ADB on 5555, the control port 8888, the rf device's settings
-// over HTTP on 5000 and an mDNS responder,
-// all acting on state that it keeps in memory, seeded from a data file, and it prints each request it serves.
+// over HTTP on 5000 and an mDNS responder, all acting on state that it keeps in memory, seeded from a data file,
+// and it prints each request it serves.
 // Start: mono Camera.exe [DATA-FILE] [ADDRESS]; the defaults are camera.json beside it and 127.0.0.1.
 using System;
 using System.Collections.Generic;
