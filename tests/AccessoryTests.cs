@@ -86,6 +86,21 @@ public class AccessoryTests : IClassFixture<CameraLink>
     }
 
     [Fact]
+    public void APresetAddedBeforeItIsNamedCanBeSelectedAgain()
+    {
+        var whiteBalance = WhiteBalance();
+        whiteBalance.IsAddingPreset = true;
+        whiteBalance.UpdateWhiteBalancePresetNameCmd.Execute(null);
+        CameraLink.Eventually(() => !whiteBalance.IsAddingPreset);
+        var added = whiteBalance.SelectedWhiteBalanceValue;
+
+        whiteBalance.SelectedWhiteBalanceValue = whiteBalance.WhiteBalances[0];
+        whiteBalance.SelectedWhiteBalanceValue = added;
+
+        Assert.Null(whiteBalance.WhiteBalancePresetName);
+    }
+
+    [Fact]
     public void AutoWhiteBalanceAndItsReadingAreAsked()
     {
         var whiteBalance = WhiteBalance();
@@ -141,5 +156,9 @@ public class AccessoryTests : IClassFixture<CameraLink>
         quality.SetQualityCmd.Execute(null);
         services.Received("http: POST /settings {\"resolution\":\"1920x1080\",\"bitrate\":\"10000\"}");
         Assert.Equal(new Size(1920, 1080), quality.Quality.Resolution);
+
+        quality.QualityKey = "4K";
+        quality.SetQualityCmd.Execute(null);
+        services.Received("http: POST /settings {\"resolution\":\"1920x1080\",\"bitrate\":\"10000\"}", 2);
     }
 }

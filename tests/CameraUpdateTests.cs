@@ -54,17 +54,19 @@ public class CameraUpdateTests
         Assert.Contains("adb: reboot:recovery", camera.Log);
     }
 
-    [Fact]
-    public void RefusesAnOtaPackageOnACameraThatReportsItsVersion()
+    [Theory]
+    [InlineData("2.1.0", true)]
+    [InlineData("2.2.0", false)]
+    public void InstallsAnOtaPackageOnlyForTheVersionTheCameraReports(string version, bool installed)
     {
         var folder = Programs.TempFolder();
         var data = Path.Combine(folder, "camera.json");
         File.WriteAllText(data, "{'Name':'Rayfin-02','Properties':{'hipp.ota.version':'2.1.0'},'Files':{'/proc/diaginfo/sys/diagcamver':'2.1.0\\n'}}");
         using var camera = new CameraStandIn(data);
-        var output = Programs.Run(Programs.Updater, "127.0.0.1 " + Package(folder, "version \"2.2.0\""), folder);
+        var output = Programs.Run(Programs.Updater, "127.0.0.1 " + Package(folder, $"version \"{version}\""), folder);
 
-        Assert.Contains("Rayfin is on FW Version: Unknown, and the OTA FW Version is 2.2.0, you cannot downgrade", output);
-        Assert.DoesNotContain("stored", camera.Log);
+        Assert.Equal(!installed, output.Contains($"Rayfin is on FW Version: 2.1.0, and the OTA FW Version is {version}, you cannot downgrade"));
+        Assert.Equal(installed, camera.Log.Contains("stored /cache/update.ota"));
     }
 
     [Fact]

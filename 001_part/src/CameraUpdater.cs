@@ -197,10 +197,9 @@ internal sealed partial class CameraUpdater
                             string curVersion = Communicators.ADB.Shell("cat /proc/diaginfo/sys/diagcamver", selectedBootTestAddress)?.First()?.TrimEnd(Array.Empty<char>());
                             if (string.IsNullOrEmpty(curVersion))
                                 curVersion = "No Version";
-                            // The expected version is only ever "None" or "Unknown", so the check
-                            // below passes only when the camera has no diagcamver and the package
-                            // has no version string in it.
-                            string cForwardOTAVersion = (curVersion == "No Version" ? "None" : "Unknown");
+                            // A camera with no diagcamver is expected to take a package with no
+                            // version string in it; otherwise the two versions must match.
+                            string cForwardOTAVersion = (curVersion == "No Version" ? "None" : curVersion);
                             string cInOTAVersion = null;
                             using (ZipArchive archive = ZipFile.Open(((FileInfo)fileSystem).FullName, ZipArchiveMode.Read))
                             {
@@ -210,7 +209,8 @@ internal sealed partial class CameraUpdater
                                     // in this entry is taken as the package version.
                                     if (entry.Name == "sytem.acb")
                                     {
-                                        string strValue = new StreamReader(entry.Open()).ReadToEnd();
+                                        using var reader = new StreamReader(entry.Open());
+                                        string strValue = reader.ReadToEnd();
                                         Match sOTAVersionPattern = Regex.Match(strValue, "\"([0-9\\.]{3,})\"");
                                         if (sOTAVersionPattern.Success)
                                         {
@@ -277,9 +277,9 @@ internal sealed partial class CameraUpdater
     }
     private static string PrettyPad(string text, int columnLength)
     {
-        // Over-long text is cut to columnLength-3 chars plus a newline; e.g. a 25-char name in a
+        // Over-long text is cut to columnLength-3 chars plus "..."; e.g. a 25-char name in a
         // 19-wide column keeps 16 chars.
-        text = text.Length > columnLength ? text.Substring(0, (columnLength - 3)) + "\n" : text;
+        text = text.Length > columnLength ? text.Substring(0, (columnLength - 3)) + "..." : text;
         if (string.IsNullOrEmpty(text))
             return new string(' ', columnLength);
         // This centres the text: 5 chars in 19 pads right to 19-(14/2)=12, then left to 19.

@@ -591,7 +591,7 @@ public sealed partial class CameraController : ObservableObject, INotifier
 									"Would you like to be taken to this address in your web browser now?", "An update is available",
 									MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 						{
-							_ = Process.Start("explorer", $"{ethIPAddress}");
+							_ = Process.Start("explorer", $"http://{ethIPAddress}");
 						}
 					}
 					else if (appRomVersion < cameraRomVersion || appVersion < cameraSoftwareVersion)

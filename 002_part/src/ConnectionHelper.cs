@@ -11,10 +11,12 @@ public static class ConnectionHelper
     public static async void OpenPortTaskAsync(IPAddress ip)
     {
         // The dialog registers its own handler on PortOpened so it can react once the port
-        // attempts finish.
-        var progress = new UpdateProgressDialog(handler => PortOpened += handler) { StatusText = Tools.PortOpeningText };
+        // attempts finish; the handler is removed after that.
+        EventHandler? opened = null;
+        var progress = new UpdateProgressDialog(handler => PortOpened += opened = handler) { StatusText = Tools.PortOpeningText };
         progress.Show();
         await OpenPortAsync(progress, ip);
+        PortOpened -= opened;
     }
     static async Task OpenPortAsync(UpdateProgressDialog progress, IPAddress ip)
     {

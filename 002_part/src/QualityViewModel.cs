@@ -69,9 +69,8 @@ public sealed partial class QualityViewModel : ObservableObject
 
     private async void PostQuality()
     {
-        // Throws KeyNotFoundException when QualityKey names no preset; this runs before the try
-        // block, so nothing catches it.
-        Quality = Presets[QualityKey];
+        // Falls back to 1920x1080 at 10000 when QualityKey names no preset, as the constructor does.
+        Quality = Presets.ContainsKey(QualityKey) ? Presets[QualityKey] : new StreamQuality(new Size(1920, 1080), 10000);
         var data = new Dictionary<string, string>
         {
             {"resolution", $"{Quality.Resolution.Width}x{Quality.Resolution.Height}"},

@@ -216,8 +216,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         get => whiteBalancePresetName;
         set
         {
-            // Throws on a null value, since Equals is called on it directly.
-            if (value.Equals(Tools.Update))
+            if (string.Equals(value, Tools.Update))
             {
                 return;
             }
@@ -381,7 +380,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     {
         // The Tools.Update entry is not sent as a preset choice; the name refresh below still runs
         // for it.
-        if (!SelectedWhiteBalanceValue.Item1.Equals(Tools.Update))
+        if (!string.Equals(SelectedWhiteBalanceValue.Item1, Tools.Update))
         {
             _ = com.SendAsync($"{Tools.WhiteBalancePreset} {SelectedWhiteBalanceValue.Item1}");
         }
@@ -413,7 +412,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
             await com.SendAsync($"{Tools.Add} {presetName}");
             // Selects the stored entry by name; if none matches, FirstOrDefault yields null and
             // the setter leaves the selection unchanged.
-            SelectedWhiteBalanceValue = WhiteBalances.FirstOrDefault(p => p.Item1.Equals(presetName));
+            SelectedWhiteBalanceValue = WhiteBalances.FirstOrDefault(p => string.Equals(p.Item1, presetName));
             HasChanged = false;
         }
         else
@@ -421,7 +420,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
             // The entry is kept so the delete below still names it after the selection moves to
             // the default.
             var back = SelectedWhiteBalanceValue;
-            if (SelectedWhiteBalanceValue.Item1.Equals(WhiteBalancePresetName))
+            if (string.Equals(SelectedWhiteBalanceValue.Item1, WhiteBalancePresetName))
             {
                 // When the name box still holds the selected preset's name, the selection falls
                 // back to the unknown entry before deletion.
