@@ -73,8 +73,11 @@ public class ControlTests : IClassFixture<CameraLink>
         foreach (var (command, line) in commands)
         {
             var start = services.Camera.Log.Length;
+            var words = line.Split(' ');
             command();
             CameraLink.Eventually(() => services.Camera.Log.Substring(start).Contains($"control: {line}\n"));
+            // The next command steps from the value that the camera's answer sets.
+            CameraLink.Eventually(() => { lock (services) return camera.State.TryGetValue(words[0], out var held) && held == words[1]; });
         }
         CameraLink.Eventually(() => camera.IsRecording == true && camera.IsBursting == true && camera.IsAutoExposure == true);
     }
