@@ -13,7 +13,7 @@ static class Programs
     static readonly DirectoryInfo Output = new DirectoryInfo(AppContext.BaseDirectory);
     static readonly string Root = Path.GetFullPath(Path.Combine(Output.FullName, "../../../.."));
 
-    public static string Updater => Built("001_part", "RayfinUpdater.exe");
+    public static string Updater => Built("RayfinUpdater", "RayfinUpdater.exe");
     public static string Camera => Built("stubs/Camera", "Camera.exe");
 
     static string Built(string project, string file) => Path.Combine(Root, project, "bin", Output.Parent.Name, "net48", file);
