@@ -21,7 +21,7 @@ internal sealed partial class CameraUpdater
     [DllImport("user32.dll", EntryPoint = "ShowWindow")]
     public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
     private static IPAddress selectedIPaddress = null;
-    private static IPAddress selectedBootTestAddress = null;
+    private static IPAddress selectedCameraAddress = null;
     private static List<CameraInfo> cameraInfos = new List<CameraInfo>();
     private static bool stopSearch = false;
     private static bool camerasAvailable = false;
@@ -29,19 +29,14 @@ internal sealed partial class CameraUpdater
     /// <summary>
     /// Total search budget of 30000 ms; AutoReset is turned off in RunUpdater, so it fires once.
     /// </summary>
-    private static System.Timers.Timer timer = new System.Timers.Timer((TimeSpan.Zero + TimeSpan.FromSeconds(30)).TotalMilliseconds);
-
-    private static Action LongValue()
-    {
-        return UpdateCallback;
-    }
+    private static System.Timers.Timer timer = new System.Timers.Timer(TimeSpan.FromSeconds(30).TotalMilliseconds);
 
     /// <summary>
     /// Called by the .ota install once the package is on the camera and the camera was told to apply it.
     /// </summary>
     private static void UpdateCallback()
     {
-        Console.WriteLine($"The update was sent to the Rayfin at IP: {selectedBootTestAddress}. The camera restarts to apply it.");
+        Console.WriteLine($"The update was sent to the Rayfin at IP: {selectedCameraAddress}. The camera restarts to apply it.");
     }
 
     internal static void RunUpdater(string[] args)
@@ -52,7 +47,7 @@ internal sealed partial class CameraUpdater
         // ExitProgram ends the process, so the code after each call is never reached.
         if (args.Length < 1)
         {
-            Console.WriteLine(StringResources.GetDefaultString());
+            Console.WriteLine(StringResources.GetUpdateRayfinHelpCommands());
             Console.WriteLine("No files/directories sent to the program.");
             ExitProgram();
         }
@@ -101,7 +96,7 @@ internal sealed partial class CameraUpdater
             if (camerasAvailable)
             {
                 Console.WriteLine();
-                PrintWhoAmI();
+                PrintCameraTable();
                 Console.WriteLine();
                 // The prompt shows the manual-entry ID, which is always Count + 1, as printed in
                 // the table's last row.
@@ -112,8 +107,8 @@ internal sealed partial class CameraUpdater
                     {
                         // Entries come from mDNS or from the scanner, and both are read as a
                         // dictionary with an "Address" key; an entry lacking that key throws here.
-                        if (IPAddress.TryParse(((Dictionary<string, string>)cameraInfos[optionSelected - 1].TCPAddress)["Address"], out IPAddress serialValue))
-                            selectedBootTestAddress = serialValue;
+                        if (IPAddress.TryParse(((Dictionary<string, string>)cameraInfos[optionSelected - 1].TCPAddress)["Address"], out IPAddress cameraAddress))
+                            selectedCameraAddress = cameraAddress;
                         else
                         {
                             Console.WriteLine("Invalid address selected. Press any key to close.");
@@ -125,7 +120,7 @@ internal sealed partial class CameraUpdater
                         Console.WriteLine("Enter the IP address of the camera:");
                         try
                         {
-                            selectedBootTestAddress = IPAddress.Parse(Console.ReadLine());
+                            selectedCameraAddress = IPAddress.Parse(Console.ReadLine());
                         }
                         catch (Exception)
                         {
@@ -152,7 +147,7 @@ internal sealed partial class CameraUpdater
                 Console.WriteLine("Please enter the IP address of the camera:");
                 try
                 {
-                    selectedBootTestAddress = IPAddress.Parse(Console.ReadLine());
+                    selectedCameraAddress = IPAddress.Parse(Console.ReadLine());
                 }
                 catch (Exception)
                 {
@@ -163,8 +158,8 @@ internal sealed partial class CameraUpdater
         }
         else
         {
-            selectedBootTestAddress = selectedIPaddress;
-            Console.WriteLine($"Rayfin at IP: {selectedBootTestAddress}.");
+            selectedCameraAddress = selectedIPaddress;
+            Console.WriteLine($"Rayfin at IP: {selectedCameraAddress}.");
         }
 
         foreach (FileSystemInfo fileSystem in fileSystems)
@@ -180,27 +175,27 @@ internal sealed partial class CameraUpdater
                     // Directories are checked first; every other entry was built as a FileInfo, so
                     // the casts below hold.
                     if (fileSystem.GetType() == typeof(DirectoryInfo) && fileSystem.Exists)
-                        Extras.Updaters.RayfinUpdater.UpdateRayfinDir(selectedBootTestAddress, (DirectoryInfo)fileSystem, isLastFile);
+                        Extras.Updaters.RayfinUpdater.UpdateRayfinDir(selectedCameraAddress, (DirectoryInfo)fileSystem, isLastFile);
                     else if (((FileInfo)fileSystem).Extension.Equals(".ota", StringComparison.InvariantCultureIgnoreCase))
                     {
                         //First check the version
-                        if (Communicators.ADB.EstablishConnection(selectedBootTestAddress))
+                        if (Communicators.ADB.EstablishConnection(selectedCameraAddress))
                         {
                             // The OTA path is taken only when this property reads back non-empty;
                             // a camera reporting none is sent away to use an .acf file instead.
-                            if (string.IsNullOrEmpty(Communicators.ADB.Shell("getprop hipp.ota.version", selectedBootTestAddress).First().TrimEnd(Array.Empty<char>())))
+                            if (string.IsNullOrEmpty(Communicators.ADB.Shell("getprop hipp.ota.version", selectedCameraAddress).First().TrimEnd()))
                             {
                                 Console.WriteLine("Rayfin has an invalid version, use a .acf file to downgrade.");
                                 ExitProgram();
                             }
                             //Get the version that is being replaced and the version in the OTA file.
-                            string curVersion = Communicators.ADB.Shell("cat /proc/diaginfo/sys/diagcamver", selectedBootTestAddress)?.First()?.TrimEnd(Array.Empty<char>());
+                            string curVersion = Communicators.ADB.Shell("cat /proc/diaginfo/sys/diagcamver", selectedCameraAddress)?.First()?.TrimEnd();
                             if (string.IsNullOrEmpty(curVersion))
                                 curVersion = "No Version";
                             // A camera with no diagcamver is expected to take a package with no
                             // version string in it; otherwise the two versions must match.
-                            string cForwardOTAVersion = (curVersion == "No Version" ? "None" : curVersion);
-                            string cInOTAVersion = null;
+                            string cameraOtaVersion = curVersion == "No Version" ? "None" : curVersion;
+                            string packageOtaVersion = null;
                             using (ZipArchive archive = ZipFile.Open(((FileInfo)fileSystem).FullName, ZipArchiveMode.Read))
                             {
                                 foreach (ZipArchiveEntry entry in archive.Entries)
@@ -210,39 +205,39 @@ internal sealed partial class CameraUpdater
                                     if (entry.Name == "sytem.acb")
                                     {
                                         using var reader = new StreamReader(entry.Open());
-                                        string strValue = reader.ReadToEnd();
-                                        Match sOTAVersionPattern = Regex.Match(strValue, "\"([0-9\\.]{3,})\"");
-                                        if (sOTAVersionPattern.Success)
+                                        string entryText = reader.ReadToEnd();
+                                        Match versionMatch = Regex.Match(entryText, "\"([0-9\\.]{3,})\"");
+                                        if (versionMatch.Success)
                                         {
-                                            cInOTAVersion = sOTAVersionPattern.Groups[1].Value;
+                                            packageOtaVersion = versionMatch.Groups[1].Value;
                                             break;
                                         }
                                     }
                                 }
                             }
-                            if (string.IsNullOrEmpty(cInOTAVersion)) { cInOTAVersion = "None"; }
+                            if (string.IsNullOrEmpty(packageOtaVersion)) { packageOtaVersion = "None"; }
                             // Any mismatch ends the whole run through ExitProgram, so files listed
                             // after this one are not installed either.
-                            if (cForwardOTAVersion != cInOTAVersion)
+                            if (cameraOtaVersion != packageOtaVersion)
                             {
-                                Console.WriteLine($"Rayfin is on FW Version: {cForwardOTAVersion}, and the OTA FW Version is {cInOTAVersion}, you cannot downgrade using a .ota file, use a .acf file.  Press any key to continue...");
+                                Console.WriteLine($"Rayfin is on FW Version: {cameraOtaVersion}, and the OTA FW Version is {packageOtaVersion}, you cannot downgrade using a .ota file, use a .acf file.  Press any key to continue...");
                                 ExitProgram();
                             }
                         }
                         else
                         {
-                            Console.WriteLine($"CANNOT ESTABLISH CONNECTION WITH THE CAMERA AT IP: {selectedBootTestAddress}.\nPress any key to exit...");
+                            Console.WriteLine($"CANNOT ESTABLISH CONNECTION WITH THE CAMERA AT IP: {selectedCameraAddress}.\nPress any key to exit...");
                             ExitProgram();
                         }
                         // Set just before the install so that an exception thrown by UpdateRayfin
                         // is not printed twice.
                         isOtaPack = true;
-                        Extras.Updaters.RayfinUpdater.UpdateRayfin(selectedBootTestAddress, LongValue(), (FileInfo)fileSystem);
+                        Extras.Updaters.RayfinUpdater.UpdateRayfin(selectedCameraAddress, UpdateCallback, (FileInfo)fileSystem);
                     }
                     else if (((FileInfo)fileSystem).Extension.Equals(".acf", StringComparison.InvariantCultureIgnoreCase))
-                        Extras.Updaters.RayfinUpdater.UpdateRayfinFirmware(selectedBootTestAddress, (FileInfo)fileSystem);
+                        Extras.Updaters.RayfinUpdater.UpdateRayfinFirmware(selectedCameraAddress, (FileInfo)fileSystem);
                     else if (((FileInfo)fileSystem).Extension.Equals(".app", StringComparison.InvariantCultureIgnoreCase))
-                        Extras.Updaters.RayfinUpdater.UpdateRayfinApp(selectedBootTestAddress, (FileInfo)fileSystem, isLastFile);
+                        Extras.Updaters.RayfinUpdater.UpdateRayfinApp(selectedCameraAddress, (FileInfo)fileSystem, isLastFile);
                     else
                     {
                         Console.WriteLine($"Invalid file extension: {((FileInfo)fileSystem).Extension}");
@@ -265,15 +260,15 @@ internal sealed partial class CameraUpdater
     {
         Console.WriteLine(new string('-', consoleLineLength));
     }
-    private static void WriteCSVTextValue(string[] textValueList)
+    private static void WriteTableRow(string[] columns)
     {
         // Each column loses one character per separator; with 60 chars and 3 columns the width is
         // (60-3)/3 = 19.
-        int columnLength = (consoleLineLength - textValueList.Length) / textValueList.Length;
-        string textValue = "|";
-        foreach (string newValue in textValueList)
-            textValue += PrettyPad(newValue, columnLength) + "|";
-        Console.WriteLine(textValue);
+        int columnLength = (consoleLineLength - columns.Length) / columns.Length;
+        string row = "|";
+        foreach (string column in columns)
+            row += PrettyPad(column, columnLength) + "|";
+        Console.WriteLine(row);
     }
     private static string PrettyPad(string text, int columnLength)
     {
@@ -286,19 +281,19 @@ internal sealed partial class CameraUpdater
         var paddingNeeded = columnLength - (columnLength - text.Length) / 2;
         return text.PadRight(paddingNeeded).PadLeft(columnLength);
     }
-    private static void PrintWhoAmI()
+    private static void PrintCameraTable()
     {
         Console.ForegroundColor = ConsoleColor.Green;
         WriteSeparator();
-        WriteCSVTextValue(new string[] { "ID", "Identifer", "Address" });
+        WriteTableRow(new string[] { "ID", "Identifer", "Address" });
         WriteSeparator();
         for (int i = 0; i < cameraInfos.Count; i++)
         {
-            WriteCSVTextValue(new string[] { (i + 1).ToString(), cameraInfos[i].PreferredName, ((Dictionary<string, string>)cameraInfos[i].TCPAddress)["Address"] });
+            WriteTableRow(new string[] { (i + 1).ToString(), cameraInfos[i].PreferredName, ((Dictionary<string, string>)cameraInfos[i].TCPAddress)["Address"] });
         }
 
         WriteSeparator();
-        WriteCSVTextValue(new string[] { (cameraInfos.Count + 1).ToString(), string.Empty, "Manual Entry" });
+        WriteTableRow(new string[] { (cameraInfos.Count + 1).ToString(), string.Empty, "Manual Entry" });
         WriteSeparator();
         Console.ForegroundColor = ConsoleColor.White;
     }
@@ -308,18 +303,18 @@ internal sealed partial class CameraUpdater
         Console.ReadKey();
         Environment.Exit(0);
     }
-    private static async Task<IEnumerable<CameraInfo>> MDNSUpdate()
+    private static async Task<IEnumerable<CameraInfo>> BrowseMdnsAsync()
     {
         List<CameraInfo> cameraConnections = new List<CameraInfo>();
-        var zeroConf = new Zeroconf.OnoBrowser();
-        foreach (CameraInfo cameraAddress in await Task.Run(() => { return zeroConf.Browse(); }))
+        var browser = new Zeroconf.OnoBrowser();
+        foreach (CameraInfo cameraInfo in await Task.Run(() => browser.Browse()))
         {
-            var tcpAddress = new SoldeNiaTools.Communicators.SubCTCPClient();
+            var client = new SoldeNiaTools.Communicators.SubCTCPClient();
             // Only hosts that accept a TCP connection on port 8888 are kept; duplicates within one
             // browse are skipped.
-            if (!cameraConnections.Contains(cameraAddress) && cameraAddress.TCPAddress != null && await tcpAddress.ConnectAsync(new EthernetAddress(cameraAddress.TCPAddress.Address, 8888, string.Empty)))
+            if (!cameraConnections.Contains(cameraInfo) && cameraInfo.TCPAddress != null && await client.ConnectAsync(new EthernetAddress(cameraInfo.TCPAddress.Address, 8888, string.Empty)))
             {
-                cameraConnections.Add(cameraAddress);
+                cameraConnections.Add(cameraInfo);
             }
         }
         return cameraConnections;
@@ -360,7 +355,7 @@ internal sealed partial class CameraUpdater
             {
                 // Blocking on Result is acceptable here because this is a console thread with no
                 // synchronization context.
-                cameraInfos.AddRange(MDNSUpdate().Result);
+                cameraInfos.AddRange(BrowseMdnsAsync().Result);
                 if (cameraInfos.Count > 0)
                     camerasAvailable = true;
             }

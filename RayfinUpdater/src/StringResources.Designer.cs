@@ -42,7 +42,7 @@ internal sealed class StringResources {
     ///   Looks up a localized string similar to AUTOMATICALLY DETECT RAYFIN USE THIS COMMAND .\RayfinUpdater.exe (File Name)
     ///USE IP ADDRESS COMMAND &quot;.\RayfinUpdater.exe 192.168.1.250 (File Name)` ENTER IP FOR UPDATE AND (FIle Name).
     /// </summary>
-    internal static string GetDefaultString() {
+    internal static string GetUpdateRayfinHelpCommands() {
         return GetResourceManager().GetString("UpdateRayfinHelpCommands", resourceCulture);
     }
 }
