@@ -118,7 +118,7 @@ public sealed partial class CameraController : ObservableObject, INotifier
 
 		communicator.DataReceived += OnDataReceived;
 		communicator.IsConnectedChanged += OnIsConnectedChanged;
-		communicator.IsSendingChanged += ConnectionStatusCallback;
+		communicator.IsSendingChanged += OnIsSendingChanged;
 
 
 		rollFeatureToggle = featureToggler.IsFeatureOn(StringTable.Lookup(-809712688));
@@ -295,11 +295,10 @@ public sealed partial class CameraController : ObservableObject, INotifier
 		get => isBursting;
 		set
 		{
-			const bool showBurstPrompt = true;
 			_ = Set(nameof(IsBursting), ref isBursting, value);
 			// Turning burst on always enables stills. Turning it off or setting it to null leaves
 			// CanTakePicture as it was.
-			if (value == showBurstPrompt)
+			if (value == true)
 			{
 				CanTakePicture = true;
 			}
@@ -431,9 +430,9 @@ public sealed partial class CameraController : ObservableObject, INotifier
 		set
 		{
 			_ = Set(nameof(Preset), ref preset, value);
-			// A preset whose numeric value is 128 counts as 4K, and any other preset clears Is4K.
+			// The UHD4K preset counts as 4K, and any other preset clears Is4K.
 			// This runs even when the preset did not change.
-			Is4K = (int)value == 128;
+			Is4K = value == VideoFormat.UHD4K;
 		}
 	}
 	[Converter(typeof(StringToTimeSpan))]
@@ -522,13 +521,13 @@ public sealed partial class CameraController : ObservableObject, INotifier
 	}
 
 	/// <summary>
-	/// When resetOnly is false, cached camera state is cleared and the method returns without
+	/// When isConnected is false, cached camera state is cleared and the method returns without
 	/// querying the camera. Only a true value asks for settings and then compares versions, in that
 	/// order, so the version fields reflect the camera that just connected.
 	/// </summary>
-	async void OnIsConnectedChanged(object sender, bool resetOnly)
+	async void OnIsConnectedChanged(object sender, bool isConnected)
 	{
-		if (!resetOnly)
+		if (!isConnected)
 		{
 			IsRecording = false;
 			IsAutoExposure = null;
@@ -657,7 +656,7 @@ public sealed partial class CameraController : ObservableObject, INotifier
 		});
 	}
 
-	void ConnectionStatusCallback(object sender, bool isSending) => IsSending = isSending;
+	void OnIsSendingChanged(object sender, bool isSending) => IsSending = isSending;
 
 	/// <summary>
 	/// The stills that fit in the free disk space: a RAW still takes 2 bytes a pixel, a JPEG 3 bytes a pixel
