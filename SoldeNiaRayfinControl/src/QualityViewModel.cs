@@ -84,18 +84,17 @@ public sealed partial class QualityViewModel : ObservableObject
         // Network and HTTP failures are swallowed, so the UI gets no sign that the post failed.
         try
         {
-            var response = await client.PostAsync("/settings", new StringContent(json)).ConfigureAwait(false);
-            _ = response.StatusCode;
+            _ = await client.PostAsync("/settings", new StringContent(json)).ConfigureAwait(false);
         }
         catch (Exception)
         {
         }
     }
 
-    private async void FetchPreset(object sender, bool isPending)
+    private async void FetchPreset(object sender, bool isConnected)
     {
-        // Acts only when the flag is true; a false value returns at once with no request sent.
-        if (!isPending)
+        // Acts only when the link connects; a disconnect returns at once with no request sent.
+        if (!isConnected)
         {
             return;
         }

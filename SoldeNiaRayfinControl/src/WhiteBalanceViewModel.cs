@@ -16,9 +16,9 @@ using System.Windows;
 
 public sealed partial class WhiteBalanceViewModel : ObservableObject
 {
-    private readonly ICommunicator com;
-    private readonly IDispatcher dis;
-    private readonly Timer time = new Timer();
+    private readonly ICommunicator communicator;
+    private readonly IDispatcher dispatcher;
+    private readonly Timer timer = new Timer();
     private RelayCommand? addNewPresetCmd;
     private double b;
     private int bPercent;
@@ -30,7 +30,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     private bool isAddingPreset;
     /// <summary>
     /// Starts true so the first values can be set; the gain setters clear it and the half-second
-    /// timer runs Load.
+    /// timer sets it again.
     /// </summary>
     private bool loaded = true;
     private RelayCommand? modifyWhiteBalancePresetCmd;
@@ -77,9 +77,9 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
             {
                 // The send is not awaited; the lock is taken at once so a fast drag cannot queue a
                 // burst of commands.
-                _ = com.SendAsync($"B {(double)BPercent / 33}");
+                _ = communicator.SendAsync($"B {(double)BPercent / 33}");
                 loaded = false;
-                time.Start();
+                timer.Start();
             }
         }
     }
@@ -117,9 +117,9 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         {
             if (loaded && Set(nameof(GPercent), ref gPercent, value))
             {
-                _ = com.SendAsync($"G {(double)GPercent / 33}");
+                _ = communicator.SendAsync($"G {(double)GPercent / 33}");
                 loaded = false;
-                time.Start();
+                timer.Start();
             }
         }
     }
@@ -162,9 +162,9 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         {
             if (loaded && Set(nameof(RPercent), ref rPercent, value))
             {
-                _ = com.SendAsync($"R {(double)RPercent / 33}");
+                _ = communicator.SendAsync($"R {(double)RPercent / 33}");
                 loaded = false;
-                time.Start();
+                timer.Start();
             }
         }
     }
@@ -232,20 +232,20 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
 
     public WhiteBalanceViewModel(ICommunicator communicator, ISettingsService settingsService, IDialogService dialogService, IDispatcher dispatcher)
     {
-        com = communicator;
-        dis = dispatcher;
+        this.communicator = communicator;
+        this.dispatcher = dispatcher;
         // The timer interval is 500 ms.
-        time.Interval = TimeSpan.FromSeconds(.5).TotalMilliseconds;
-        time.Elapsed += Load;
+        timer.Interval = TimeSpan.FromSeconds(.5).TotalMilliseconds;
+        timer.Elapsed += OnTimerElapsed;
         selectionChanged = (sender, e) => HasChanged = false;
-        communicator.IsConnectedChanged += Load;
-        communicator.DataReceived += Load;
+        communicator.IsConnectedChanged += OnIsConnectedChanged;
+        communicator.DataReceived += OnDataReceived;
         Load();
     }
 
-    private async void Load(object? sender, bool e)
+    private void OnIsConnectedChanged(object? sender, bool isConnected)
     {
-        if (!e)
+        if (!isConnected)
         {
             WhiteBalance = null;
         }
@@ -271,9 +271,9 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     /// <summary>
     /// The half-second lock after a gain was sent ends.
     /// </summary>
-    private void Load(object? sender, ElapsedEventArgs e)
+    private void OnTimerElapsed(object? sender, ElapsedEventArgs e)
     {
-        time.Stop();
+        timer.Stop();
         loaded = true;
     }
 
@@ -281,14 +281,14 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     /// The camera's lines "R 1.5", "G 1", "B 1.2", "WhiteBalance 5600K", "WhiteBalanceRange Daylight,Cloudy" and
     /// "WhiteBalancePresetRange Dive" are shown. The gains are stored without being sent back.
     /// </summary>
-    private void Load(object? sender, NotifyEventArgs e)
+    private void OnDataReceived(object? sender, NotifyEventArgs e)
     {
         var words = e.Message.Split(new[] { ' ' }, 2);
         if (words.Length < 2)
         {
             return;
         }
-        dis?.Invoke(() =>
+        dispatcher?.Invoke(() =>
         {
             switch (words[0])
             {
@@ -361,9 +361,9 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         }
     }
 
-    private void ChangeAutoWhiteBalance(string? mode) => _ = com.SendAsync($"AutoWhiteBalance {mode}");
+    private void ChangeAutoWhiteBalance(string? mode) => _ = communicator.SendAsync($"AutoWhiteBalance {mode}");
 
-    private void RequestWhiteBalance() => _ = com.SendAsync(nameof(WhiteBalance));
+    private void RequestWhiteBalance() => _ = communicator.SendAsync(nameof(WhiteBalance));
 
     /// <summary>
     /// Asks the camera for its gains, white balance and preset lists.
@@ -372,7 +372,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     {
         foreach (var name in new[] { "R", "G", "B", nameof(WhiteBalance), nameof(WhiteBalanceRange), nameof(WhiteBalancePresetRange) })
         {
-            await com.SendAsync(name);
+            await communicator.SendAsync(name);
         }
     }
 
@@ -382,7 +382,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         // for it.
         if (!string.Equals(SelectedWhiteBalanceValue.Item1, Tools.Update))
         {
-            _ = com.SendAsync($"{Tools.WhiteBalancePreset} {SelectedWhiteBalanceValue.Item1}");
+            _ = communicator.SendAsync($"{Tools.WhiteBalancePreset} {SelectedWhiteBalanceValue.Item1}");
         }
 
         // Gives the camera a quarter second to apply the preset before listeners react.
@@ -394,13 +394,13 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
     private async Task AddPresetAsync()
     {
         var newPreset = new Tuple<string?, bool>(WhiteBalancePresetName, false);
-        dis?.Invoke(() => WhiteBalances.Add(newPreset));
+        dispatcher?.Invoke(() => WhiteBalances.Add(newPreset));
         // The backing field is set directly so the setter's backup, change event and name copy are
         // skipped for the new entry.
         selectedWhiteBalanceValue = newPreset;
         RaisePropertyChanged(nameof(SelectedWhiteBalanceValue));
         // The editing state is cleared only after the add command has been sent.
-        await com.SendAsync($"{Tools.Add} {WhiteBalancePresetName}");
+        await communicator.SendAsync($"{Tools.Add} {WhiteBalancePresetName}");
         IsAddingPreset = false;
     }
 
@@ -409,7 +409,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         if (HasChanged)
         {
             var presetName = WhiteBalancePresetName;
-            await com.SendAsync($"{Tools.Add} {presetName}");
+            await communicator.SendAsync($"{Tools.Add} {presetName}");
             // Selects the stored entry by name; if none matches, FirstOrDefault yields null and
             // the setter leaves the selection unchanged.
             SelectedWhiteBalanceValue = WhiteBalances.FirstOrDefault(p => string.Equals(p.Item1, presetName));
@@ -419,7 +419,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
         {
             // The entry is kept so the delete below still names it after the selection moves to
             // the default.
-            var back = SelectedWhiteBalanceValue;
+            var presetToDelete = SelectedWhiteBalanceValue;
             if (string.Equals(SelectedWhiteBalanceValue.Item1, WhiteBalancePresetName))
             {
                 // When the name box still holds the selected preset's name, the selection falls
@@ -428,7 +428,7 @@ public sealed partial class WhiteBalanceViewModel : ObservableObject
                 ModifyWhiteBalancePreset();
             }
 
-            _ = com.SendAsync($"{Tools.Delete} {back.Item1}");
+            _ = communicator.SendAsync($"{Tools.Delete} {presetToDelete.Item1}");
         }
         Update();
     }
