@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Each job of the updater against the camera stand-in.</summary>
+/// <summary>Each kind of update that the updater does, against the camera stand-in.</summary>
 public class CameraUpdateTests
 {
     static string Package(string folder, string acb)
