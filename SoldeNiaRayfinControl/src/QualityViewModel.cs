@@ -38,8 +38,7 @@ public sealed partial class QualityViewModel : ObservableObject
         // Subscribed before Quality is set, so a connection change can arrive while construction
         // is still running.
         _communicator.IsConnectedChanged += FetchPreset;
-        // Falls back to 1920x1080 at 10000 when the saved key names no preset.
-        Quality = Presets.ContainsKey(QualityKey) ? Presets[QualityKey] : new StreamQuality(new Size(1920, 1080), 10000);
+        Quality = PresetOrDefault;
     }
 
     ///<inheritdoc cref=nameof(_presets)/>
@@ -64,13 +63,17 @@ public sealed partial class QualityViewModel : ObservableObject
         set => Set(nameof(QualityKey), ref _qualityKey, value);
     }
 
+    /// <summary>
+    /// The preset that QualityKey names, else 1920x1080 at 10000.
+    /// </summary>
+    private StreamQuality PresetOrDefault => Presets.ContainsKey(QualityKey) ? Presets[QualityKey] : new StreamQuality(new Size(1920, 1080), 10000);
+
     ///<inheritdoc cref=nameof(_setQualityCmd)/>
     public RelayCommand SetQualityCmd => _setQualityCmd ?? new RelayCommand(PostQuality);
 
     private async void PostQuality()
     {
-        // Falls back to 1920x1080 at 10000 when QualityKey names no preset, as the constructor does.
-        Quality = Presets.ContainsKey(QualityKey) ? Presets[QualityKey] : new StreamQuality(new Size(1920, 1080), 10000);
+        Quality = PresetOrDefault;
         var data = new Dictionary<string, string>
         {
             {"resolution", $"{Quality.Resolution.Width}x{Quality.Resolution.Height}"},
